@@ -9,7 +9,7 @@ namespace UnityEngine.PerformanceTesting
     {
         public delegate void PerformanceTestCallbackFunction();
 
-        private static readonly PerformanceTestMeasurement m_Measurement = new PerformanceTestMeasurement();
+        private static readonly PerformanceTestMeasurement s_Measurement = new PerformanceTestMeasurement();
 
         private static PerformanceTest s_CurrentInstance;
 
@@ -17,14 +17,14 @@ namespace UnityEngine.PerformanceTesting
 
         public static string TestCategory
         {
-            get { return m_Measurement.GetTestCategory(); }
-            set { m_Measurement.SetTestCategory(value); }
+            get { return s_Measurement.GetTestCategory(); }
+            set { s_Measurement.SetTestCategory(value); }
         }
 
         public static string TestVersion
         {
-            get { return m_Measurement.GetTestVersion(); }
-            set { m_Measurement.SetTestVersion(value); }
+            get { return s_Measurement.GetTestVersion(); }
+            set { s_Measurement.SetTestVersion(value); }
         }
 
         internal static PerformanceTest Current
@@ -39,12 +39,12 @@ namespace UnityEngine.PerformanceTesting
 
         public static void Start<T>() where T : class
         {
-            m_Measurement.InitializeMeasurements<T>();
+            s_Measurement.InitializeMeasurements<T>();
         }
 
         public static void Start<T>(T scriptInstance) where T : class
         {
-            m_Measurement.InitializeMeasurements<T>();
+            s_Measurement.InitializeMeasurements<T>();
         }
 
         public static void End()
@@ -53,59 +53,59 @@ namespace UnityEngine.PerformanceTesting
             {
                 onTestEnded();
             }
-            m_Measurement.FinishMeasurements();
+            s_Measurement.FinishMeasurements();
         }
 
         public static void StartTimer(string timerName)
         {
-            m_Measurement.StartTimer(timerName);
+            s_Measurement.StartTimer(timerName);
         }
 
         public static void RecordElapsedTime(string timerName, float multiplier = 1.0f)
         {
-            m_Measurement.RecordElapsedTime(timerName, multiplier);
+            s_Measurement.RecordElapsedTime(timerName, multiplier);
         }
 
         public static void SetContextForTimer(string timerName, string context, string contextValue)
         {
-            m_Measurement.SetContextForTimer(timerName, context, contextValue);
+            s_Measurement.SetContextForTimer(timerName, context, contextValue);
         }
 
         public static void DefineSampleGroup(string sampleGroupName, AggregationType aggregationType, double threshold,
             bool increaseIsBetter)
         {
-            m_Measurement.DefineSampleGroup(sampleGroupName, aggregationType, 0, threshold, increaseIsBetter);
+            s_Measurement.DefineSampleGroup(sampleGroupName, aggregationType, 0, threshold, increaseIsBetter);
         }
 
         public static void DefineSampleGroup(string sampleGroupName, AggregationType aggregationType, double percentile,
             double threshold, bool increaseIsBetter)
         {
-            m_Measurement.DefineSampleGroup(sampleGroupName, aggregationType, percentile, threshold, increaseIsBetter);
+            s_Measurement.DefineSampleGroup(sampleGroupName, aggregationType, percentile, threshold, increaseIsBetter);
         }
 
         public static void RecordSample(string sampleGroupName, double value)
         {
-            m_Measurement.RecordSample(sampleGroupName, value);
+            s_Measurement.RecordSample(sampleGroupName, value);
         }
 
         public static void RecordSample(string sampleGroupName, double value, string context, string contextValue)
         {
-            m_Measurement.RecordSample(sampleGroupName, value, context, contextValue);
+            s_Measurement.RecordSample(sampleGroupName, value, context, contextValue);
         }
 
         public static string GetTestResult()
         {
-            return m_Measurement.GetTestResult();
+            return s_Measurement.GetTestResult();
         }
 
         public static void PrintRecordedSamples()
         {
-            m_Measurement.PrintSamples();
+            s_Measurement.PrintSamples();
         }
 
         public static FrameTimeMeasurement MeasureFrameTime(int frameCount)
         {
-            return m_Measurement.MeasureFrameTime(frameCount);
+            return s_Measurement.MeasureFrameTime(frameCount);
         }
 
         public static TimeMeasurement MeasureTime(string timerName, float multiplier = 1.0f)
@@ -123,7 +123,7 @@ namespace UnityEngine.PerformanceTesting
             {
                 m_Multiplier = multiplier;
                 m_SampleGroupName = timerName;
-                m_Timer = m_Measurement.GetTimeWatchForSampleGroup(timerName);
+                m_Timer = s_Measurement.GetTimeWatchForSampleGroup(timerName);
                 if (m_Timer.IsRunning)
                 {
                     throw new InvalidPerformanceTestState("TimeMeasurement already started.");
@@ -134,7 +134,7 @@ namespace UnityEngine.PerformanceTesting
             public void Dispose()
             {
                 m_Timer.Stop();
-                m_Measurement.RecordSample(m_SampleGroupName, m_Timer.Delta * m_Multiplier);
+                s_Measurement.RecordSample(m_SampleGroupName, m_Timer.Delta * m_Multiplier);
             }
         }
     }
