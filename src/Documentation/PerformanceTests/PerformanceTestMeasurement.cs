@@ -129,15 +129,15 @@ namespace UnityEngine.PerformanceTesting
 
         public void DefineSampleGroup(string sampleGroupName, AggregationType aggregationType, double percentile, double threshold, bool increaseIsBetter)
         {
-            var existingSampleGroup =  SampleGroups.Any(sg => sg.name == sampleGroupName) ?
+            var sampleGroup =  SampleGroups.Any(sg => sg.name == sampleGroupName) ?
                 SampleGroups.First(sg => sg.name == sampleGroupName) : new PerformanceTestSampleGroup { name = sampleGroupName };
-            if (!SampleGroups.Contains(existingSampleGroup))
-                SampleGroups.Add(existingSampleGroup);
+            if (!SampleGroups.Contains(sampleGroup))
+                SampleGroups.Add(sampleGroup);
 
-            existingSampleGroup.increaseIsBetter = increaseIsBetter;
-            existingSampleGroup.aggregationType = aggregationType;
-            existingSampleGroup.percentile = percentile;
-            existingSampleGroup.threshold = threshold;
+            sampleGroup.increaseIsBetter = increaseIsBetter;
+            sampleGroup.aggregationType = aggregationType;
+            sampleGroup.percentile = percentile;
+            sampleGroup.threshold = threshold;
         }
 
         public void RecordSample(string sampleGroupName, double value)
